@@ -89,9 +89,9 @@ public class ApacheLogToDBTests
     [Fact]
     public void CreateTableAndExitMakesAColumnPerLetterOnce()
     {
-        string table = "created" + run, dir = Dir(MySql + "<dbTable>" + table + "</dbTable><apacheLogFormat>|%h|%t|%>s|%{Referer}i</apacheLogFormat>");
-        Assert.Equal(0, Start(dir, "-createTableAndExit", "|1.2.3.4|[10/Oct/2026:13:55:36 -0700]|200|x"));
-        Assert.Equal(new[] { "Remote_host", "Timestamp", "Final_status", "Request_header" },
+        string table = "created" + run, dir = Dir(MySql + "<dbTable>" + table + "</dbTable><apacheLogFormat>|%h|%t|%>s|%{Referer}i|%{User-agent}i</apacheLogFormat>");
+        Assert.Equal(0, Start(dir, "-createTableAndExit", "|1.2.3.4|[10/Oct/2026:13:55:36 -0700]|200|x|y"));
+        Assert.Equal(new[] { "Remote_host", "Timestamp", "Final_status", "Request_header", "Request_header_5" },
             MySqlRows("SELECT COLUMN_NAME FROM information_schema.COLUMNS WHERE TABLE_NAME = '" + table + "' ORDER BY ORDINAL_POSITION"));
         Assert.Empty(MySqlRows("SELECT * FROM " + table));
 

@@ -50,8 +50,9 @@ public class SqlServerTests : IClassFixture<StandIn>
     [Fact]
     public void CreateTableAndExitFailsForATableThatExists()
     {
-        string dir = Dir(standIn.Config + "<dbTable>created</dbTable>");
+        string dir = Dir(standIn.Config + "<dbTable>created</dbTable><apacheLogFormat>|%h|%{Referer}i|%{User-agent}i</apacheLogFormat>");
         Assert.Equal(0, Start(dir, "-createTableAndExit"));
+        Assert.Equal(new[] { "Remote_host", "Request_header", "Request_header_3" }, Rows(new SqliteConnection("Data Source=" + standIn.DbFile), "SELECT name FROM pragma_table_info('created')"));
         Assert.NotEqual(0, Start(dir, "-createTableAndExit"));
         Assert.Contains("Could not create apachelog.created database table", Read(dir, "ApacheLogToDB.error.log"));
     }
