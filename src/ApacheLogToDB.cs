@@ -276,7 +276,7 @@ class ApacheLogToDB
     {
         Config configToDb = new Config();
         XmlSerializer configSerializer = new XmlSerializer(typeof(Config));
-        using (FileStream configFS = File.OpenWrite("ApacheLogToDB.conf.template.xml"))
+        using (FileStream configFS = File.Create("ApacheLogToDB.conf.template.xml"))
             configSerializer.Serialize(configFS, configToDb);
         Console.WriteLine("ApacheLogToDB.conf.template.xml file generated successfully");
     }
