@@ -347,9 +347,8 @@ class ApacheLogToDB
         }
     }
 
-    public static void ParseAndInsertRecordIntoDb(object lineObj)
+    public static void ParseAndInsertRecordIntoDb(string logLine)
     {
-        string logLine = (string)lineObj;
         bool errorWasLogged = false;
 
         try
