@@ -349,7 +349,7 @@ class ApacheLogToDB
 
     public static void ParseAndInsertRecordIntoDb(string logLine)
     {
-        bool errorWasLogged = false;
+        bool longQueryWasLogged = false;
 
         try
         {
@@ -379,10 +379,10 @@ class ApacheLogToDB
                 if (config.maxParamLength > 0 && logRecord[i].Length > config.maxParamLength)
                 {
                     logRecord[i] = logRecord[i].Remove(config.maxParamLength);
-                    if (config.longQueriesFile != "" && !errorWasLogged)
+                    if (config.longQueriesFile != "" && !longQueryWasLogged)
                     {
                         File.AppendAllText(config.longQueriesFile, DateTime.Now.ToString(errorLogTimestampFormat, enUS) + "\n\n" + logLine + "\n\n--------------------\n\n");
-                        errorWasLogged = true;
+                        longQueryWasLogged = true;
                     }
                 }
 
