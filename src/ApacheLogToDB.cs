@@ -274,10 +274,10 @@ class ApacheLogToDB
 
     public static void MakeConfigFileTemplate()
     {
-        Config configToDb = new Config();
+        Config configTemplate = new Config();
         XmlSerializer configSerializer = new XmlSerializer(typeof(Config));
         using (FileStream configFS = File.Create("ApacheLogToDB.conf.template.xml"))
-            configSerializer.Serialize(configFS, configToDb);
+            configSerializer.Serialize(configFS, configTemplate);
         Console.WriteLine("ApacheLogToDB.conf.template.xml file generated successfully");
     }
 
