@@ -224,7 +224,7 @@ class ApacheLogToDB
         string sqlQuery = "CREATE TABLE ["+config.dbName+"].[dbo].["+config.dbTable+"] (";
         foreach (string fchar in pureLogFormat.Split(delim, StringSplitOptions.RemoveEmptyEntries))
             for (int j = 0; j < afc.GetLength(0); j++)
-                if (fchar == afc[j, 0]) //a letter that stands again, such as a second %{...}i header, gets its field's position after the column name
+                if (fchar == afc[j, 0]) //a repeated letter, such as a second %{...}i header, gets its field's position appended to the column name
                     sqlQuery += "\n\t" + afc[j, 2] + (sqlQuery.Contains("\n\t" + afc[j, 2] + ' ') ? "_" + sqlQuery.Split('\n').Length : "") + ' ' + afc[j, 3] + " NOT NULL,";
 
         sqlQuery = sqlQuery.Remove(sqlQuery.Length - 1) + "\n);";
@@ -253,7 +253,7 @@ class ApacheLogToDB
         string sqlQuery = "CREATE TABLE " + config.dbTable + " (";
         foreach (string fchar in pureLogFormat.Split(delim, StringSplitOptions.RemoveEmptyEntries))
             for (int j = 0; j < afc.GetLength(0); j++)
-                if (fchar == afc[j, 0]) //a letter that stands again, such as a second %{...}i header, gets its field's position after the column name
+                if (fchar == afc[j, 0]) //a repeated letter, such as a second %{...}i header, gets its field's position appended to the column name
                     sqlQuery += "\n\t" + afc[j, 2] + (sqlQuery.Contains("\n\t" + afc[j, 2] + ' ') ? "_" + sqlQuery.Split('\n').Length : "") + ' ' + afc[j, 4] + ',';
 
         sqlQuery = sqlQuery.Remove(sqlQuery.Length - 1) + "\n);";

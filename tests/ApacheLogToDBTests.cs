@@ -81,7 +81,7 @@ public class ApacheLogToDBTests
     public void GenConfigFileTemplateWritesTheDefaults()
     {
         string dir = Dir(null);
-        File.WriteAllText(Path.Combine(dir, "ApacheLogToDB.conf.template.xml"), new string('x', 2000)); //a longer template that stands already
+        File.WriteAllText(Path.Combine(dir, "ApacheLogToDB.conf.template.xml"), new string('x', 2000)); //a longer template is already there
         Assert.Equal(0, Start(dir, "-genConfigFileTemplate"));
         using (FileStream template = File.OpenRead(Path.Combine(dir, "ApacheLogToDB.conf.template.xml")))
             Assert.Equivalent(new Config(), new XmlSerializer(typeof(Config)).Deserialize(template), true);
